@@ -19,8 +19,6 @@ using Emgu;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
-using Emgu.Util;
-using Emgu.CV.Util;
 using Microsoft.Win32;
 
 
