@@ -14,7 +14,7 @@ namespace CLI
     {
         // Sample line from the headset: counter, N_CH channels, 10 impedances (ohm), battery (mV).
         // Window rows: 0-7 channels, 8-17 impedances, 18 battery, 19 counter.
-        public int fs = 250;
+        public readonly int fs = 250;
         public volatile int data_ready = 0;
         public volatile int fft_ready = 0;
         public volatile int timeout = 0;
