@@ -225,8 +225,9 @@ namespace GUI
                 if (epr.data_read_failed) {
                    
                     // On a failed read, hold each channel flat at its last value so the trace
-                    // keeps moving in time.
-                    for (int j = 0; j < new_data_length; j++) {
+                    // keeps moving in time. Packages already padded by an earlier failed read
+                    // (n_invalid) are not padded again.
+                    for (int j = n_invalid * (epr.fs / 25); j < new_data_length; j++) {
                         for (int i1 = 0; i1 < n_ch; i1++) {
                             drawing_buffer[i1, drawing_buffer_pointer] = exargs[i1];
                             drawing_buffer2[i1, drawing_buffer2_pointer] = exargs[i1];
@@ -651,10 +652,11 @@ namespace GUI
                 MCvScalar color = new Bgr(255 - i * (256 / N_CH), 128 + i * (128 / N_CH), 0).MCvScalar;
                 System.Drawing.Point[] points = new System.Drawing.Point[draw_buffer_now];
 
-                // Walk back draw_buffer_now samples from the write pointer to reach the oldest
-                // visible sample, then step forward while plotting.
+                // The write pointer is the next slot to write and holds the oldest sample. Walk back
+                // one more than draw_buffer_now samples from it, then step forward while plotting,
+                // so the last point is the newest sample.
                 int actpointer = drawing_buffer_pointer;
-                for (int j = 0; j < draw_buffer_now; j++) actpointer = actpointer == 0 ? (drawing_buffer_length - 1) : actpointer - 1;
+                for (int j = 0; j <= draw_buffer_now; j++) actpointer = actpointer == 0 ? (drawing_buffer_length - 1) : actpointer - 1;
 
                 for (int j = 0; j < draw_buffer_now; j++) {
                     actpointer = actpointer == (drawing_buffer_length - 1) ? 0 : actpointer + 1;
@@ -675,6 +677,8 @@ namespace GUI
             imgtodisp.Source = bitmapSource;
 
             DeleteObject(h);
+            b.Dispose();
+            dp.Dispose();
 
 
 
@@ -691,7 +695,7 @@ namespace GUI
 
 
             int w = data.GetLength(1);
-            float idf = w / epr.fs;
+            float idf = (float)w / epr.fs;
 
             // Convert band edges in Hz to DFT bin indices by multiplying by bins per Hz, w/fs.
             for (int i = 0; i < 6; i++) features[i] = (int)(bands[i] * idf);
@@ -701,9 +705,9 @@ namespace GUI
 
             for (int i = 0; i < N_CH; i++)
             {
-                // Two columns per row hold the real and imaginary parts; the imaginary part is
-                // zero because the input is real.
-                Matrix<double> imat = new Matrix<double>(w, 2);
+                // The two channels of each row hold the real and imaginary parts; the imaginary
+                // part is zero because the input is real.
+                Matrix<double> imat = new Matrix<double>(w, 1, 2);
                 for (int j = 0; j < w; j++) {
                     imat.Data[j, 0] = (double)data[i, j];
                     imat.Data[j, 1] = 0;
@@ -714,6 +718,7 @@ namespace GUI
                 // Bin 0 (DC) is skipped. Power |X|^2/w is summed over all channels for bins up to
                 // Nyquist.
                 for (int j = 1; j < w / 2 + 1; j++) tintensities[j] = tintensities[j] + (Math.Pow(imat.Data[j, 0], 2) + Math.Pow(imat.Data[j, 1], 2)) / w;
+                imat.Dispose();
 
             }
 
@@ -821,12 +826,16 @@ namespace GUI
             BitmapSource bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(h, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             ffttodisp1.Source = bitmapSource;
             DeleteObject(h);
+            b.Dispose();
+            fft_bar_graph.Dispose();
 
             Bitmap b2 = fft_log.Bitmap;
             IntPtr h2 = b2.GetHbitmap();
             BitmapSource bitmapSource2 = Imaging.CreateBitmapSourceFromHBitmap(h2, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             ffttodisp2.Source = bitmapSource2;
             DeleteObject(h2);
+            b2.Dispose();
+            fft_log.Dispose();
 
 
 

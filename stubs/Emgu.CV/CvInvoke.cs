@@ -1,5 +1,6 @@
 // Stand-in for Emgu CV's CvInvoke, which no registry here serves: line, polyline and rectangle
-// drawing on a Mat's Bitmap, and the forward DFT of a two-column (real, imaginary) Matrix.
+// drawing on a Mat's Bitmap, and the forward DFT of a one-column, two-channel (real, imaginary)
+// Matrix.
 using System;
 using System.Drawing;
 using Emgu.CV.CvEnum;
@@ -45,8 +46,8 @@ namespace Emgu.CV
         }
 
         /// <summary>
-        /// Forward DFT over the rows, each row one complex value (column 0 real, column 1
-        /// imaginary): X[k] = sum over n of x[n]*e^(-2*pi*i*k*n/N). src and dst may be the same.
+        /// Forward DFT of a one-column complex Matrix, each row one value (channel 0 real, channel
+        /// 1 imaginary): X[k] = sum over n of x[n]*e^(-2*pi*i*k*n/N). src and dst may be the same.
         /// </summary>
         public static void Dft(Matrix<double> src, Matrix<double> dst, DxtType flags, int nonzeroRows)
         {
