@@ -197,11 +197,11 @@ namespace GUI
 
                 int n_ch = measurement_data.GetLength(0);
                 int n = measurement_data.GetLength(1);
-                int[] exargs = new int[n_ch];
+                int[] last_samples = new int[n_ch];
              
                 // Keep the newest sample of each channel before the buffer is replaced. If the
                 // read fails, the trace is padded with these values.
-                for (int i2 = 0; i2 < n_ch; i2++) exargs[i2] = measurement_data[i2, n-1];
+                for (int i = 0; i < n_ch; i++) last_samples[i] = measurement_data[i, n-1];
                
                 measurement_data = epr.measurement_data;
                 int dr = epr.data_ready;
@@ -228,9 +228,9 @@ namespace GUI
                     // keeps moving in time. Packages already padded by an earlier failed read
                     // (n_invalid) are not padded again.
                     for (int j = n_invalid * (epr.fs / 25); j < new_data_length; j++) {
-                        for (int i1 = 0; i1 < n_ch; i1++) {
-                            drawing_buffer[i1, drawing_buffer_pointer] = exargs[i1];
-                            drawing_buffer2[i1, drawing_buffer2_pointer] = exargs[i1];
+                        for (int i = 0; i < n_ch; i++) {
+                            drawing_buffer[i, drawing_buffer_pointer] = last_samples[i];
+                            drawing_buffer2[i, drawing_buffer2_pointer] = last_samples[i];
                         }
 
                         drawing_buffer_pointer = drawing_buffer_pointer == (drawing_buffer_length - 1) ? 0 : drawing_buffer_pointer + 1;
@@ -255,9 +255,9 @@ namespace GUI
                     // Copy only the newest new_data_length samples from the end of
                     // measurement_data into both rings.
                     for (int j = 0; j < new_data_length; j++) {
-                        for (int i1 = 0; i1 < n_ch; i1++) {
-                            drawing_buffer[i1, drawing_buffer_pointer] = measurement_data[i1, n - new_data_length + j];
-                            drawing_buffer2[i1, drawing_buffer2_pointer] = measurement_data[i1, n - new_data_length + j];
+                        for (int i = 0; i < n_ch; i++) {
+                            drawing_buffer[i, drawing_buffer_pointer] = measurement_data[i, n - new_data_length + j];
+                            drawing_buffer2[i, drawing_buffer2_pointer] = measurement_data[i, n - new_data_length + j];
                         }
 
                         drawing_buffer_pointer = drawing_buffer_pointer==(drawing_buffer_length-1) ? 0 : drawing_buffer_pointer + 1;
@@ -276,18 +276,18 @@ namespace GUI
                         {
 
 
-                            int n_ch1 = fft_buffer.GetLength(0);
-                            int n1 = fft_buffer.GetLength(1);
+                            int fft_n_ch = fft_buffer.GetLength(0);
+                            int fft_n = fft_buffer.GetLength(1);
                             // Snapshot of the current FFT window shifted left by one, with the
                             // last column duplicated. If the next FFT read fails, this snapshot is
                             // used in its place.
-                            int[,] exargs1 = new int[n_ch1, n1];
+                            int[,] fft_snapshot = new int[fft_n_ch, fft_n];
 
 
-                            for (int i4 = 0; i4 < n_ch1; i4++)
+                            for (int i = 0; i < fft_n_ch; i++)
                             {
-                                for (int j = 0; j < n1 - 1; j++) exargs1[i4, j] = fft_buffer[i4, j + 1];
-                                exargs1[i4, n1 - 1] = fft_buffer[i4, n1 - 1];
+                                for (int j = 0; j < fft_n - 1; j++) fft_snapshot[i, j] = fft_buffer[i, j + 1];
+                                fft_snapshot[i, fft_n - 1] = fft_buffer[i, fft_n - 1];
                             }
 
                             fft_buffer = epr.fft_data;
@@ -295,9 +295,9 @@ namespace GUI
 
                             if (epr.fft_read_failed)
                             {
-                                for (int i2 = 0; i2 < n_ch1; i2++)
+                                for (int i = 0; i < fft_n_ch; i++)
                                 {
-                                    for (int j = 0; j < n1; j++) fft_buffer[i2, j] = exargs1[i2, j];
+                                    for (int j = 0; j < fft_n; j++) fft_buffer[i, j] = fft_snapshot[i, j];
                                 }
                             }
 
@@ -325,7 +325,7 @@ namespace GUI
                 int sumv = 0;
                 int n_bat = measurement_data.GetLength(1);
 
-                for (int i3 = 0; i3 < n_bat; i3++) sumv = sumv + measurement_data[18, i3];
+                for (int i = 0; i < n_bat; i++) sumv = sumv + measurement_data[18, i];
 
                 float voltage = (float)sumv / (1000 * (float)n_bat);
 
@@ -395,13 +395,13 @@ namespace GUI
             for (int i = 0; i < N_CH; i++) chlabels[i].Visibility = Visibility.Hidden;
 
             
-            string targchspec = N_CH_ComboBox.SelectedValue.ToString();
+            string headset_type = N_CH_ComboBox.SelectedValue.ToString();
 
             // Map the headset shape to its channel count and persist it, so the next start reads
             // it back from config.txt.
-            if (targchspec == "arc") N_CH = 6;
-            if (targchspec == "armband") N_CH = 8;
-            if (targchspec == "strip") N_CH = 4;
+            if (headset_type == "arc") N_CH = 6;
+            if (headset_type == "armband") N_CH = 8;
+            if (headset_type == "strip") N_CH = 4;
             File.WriteAllText("config.txt", N_CH.ToString());
             epr.Set_channel_number(N_CH);
 
@@ -630,7 +630,7 @@ namespace GUI
             int height = (int)Measurement_View.ActualHeight;
             // The view is split into 2*N_CH strips; channel i sits on the centre line of strip
             // 2i+1.
-            int check_height = height / (2 * N_CH);
+            int strip_height = height / (2 * N_CH);
             int x_offset = 40;
             Mat dp = new Mat(height, width, DepthType.Cv8U, 3);
             dp.SetTo(new Bgr(255,255,255).MCvScalar);
@@ -641,7 +641,7 @@ namespace GUI
             for (int i = 0; i < N_CH; i++)
             {
                 
-                int y_offset = (int)((2 * i + 1) * (check_height + 0.5));
+                int y_offset = (int)((2 * i + 1) * (strip_height + 0.5));
                 CvInvoke.Line(dp, new System.Drawing.Point(x_offset,y_offset), new System.Drawing.Point(x_offset+width,y_offset), gray, 1, LineType.EightConnected, 0);
 
                 Point loc = new Point(0, y_offset-15);
@@ -690,15 +690,15 @@ namespace GUI
         /// them into the history and refreshes the bar chart every tenth call.
         /// </summary>
         private void compute_fft(int[,] data) {
-            int[] features = new int[6];
+            int[] edge_bins = new int[6];
             int lastind = intlen - 1;
 
 
             int w = data.GetLength(1);
-            float idf = (float)w / epr.fs;
+            float bins_per_hz = (float)w / epr.fs;
 
             // Convert band edges in Hz to DFT bin indices by multiplying by bins per Hz, w/fs.
-            for (int i = 0; i < 6; i++) features[i] = (int)(bands[i] * idf);
+            for (int i = 0; i < 6; i++) edge_bins[i] = (int)(bands[i] * bins_per_hz);
 
             double[] tintensities = new double[w / 2 + 1];
             for (int i = 0; i < w / 2 + 1; i++) tintensities[i] = 0.0;
@@ -723,15 +723,15 @@ namespace GUI
             }
 
             double frange;
-            int compunit;
+            int n_bins;
             for (int i = 0; i < 5; i++)
             {
                 // The history is shifted left by one so the newest band power sits at index
                 // intlen-1.
                 for (int j = 0; j < lastind; j++) intensities[i, j] = intensities[i, j + 1];
                 intensities[i, lastind] = 0;
-                compunit = features[i + 1] - features[i];
-                for (int j = 0; j < compunit; j++) intensities[i, lastind] = intensities[i, lastind] + tintensities[features[i] + j];
+                n_bins = edge_bins[i + 1] - edge_bins[i];
+                for (int j = 0; j < n_bins; j++) intensities[i, lastind] = intensities[i, lastind] + tintensities[edge_bins[i] + j];
                 // Divide by N_CH so the band power is the per-channel mean of the summed power.
                 intensities[i, lastind] = intensities[i, lastind] / N_CH;
 
@@ -793,10 +793,10 @@ namespace GUI
                 int x_offset = j * (2 * free_space + colwidth) + free_space;
                 // fft_bar is in 0..1, so bars fill at most leftheight-30 pixels.
                 int bar_height = (int)(fft_bar[j] * (leftheight-30));
-                System.Drawing.Rectangle rina = new System.Drawing.Rectangle(x_offset, leftheight-1-bar_height, colwidth, bar_height);
-                MCvScalar mina = new Bgr(255, 0, j * 51).MCvScalar;
+                System.Drawing.Rectangle bar = new System.Drawing.Rectangle(x_offset, leftheight-1-bar_height, colwidth, bar_height);
+                MCvScalar color = new Bgr(255, 0, j * 51).MCvScalar;
 
-                CvInvoke.Rectangle(fft_bar_graph, rina, mina, -1, LineType.EightConnected, 0);
+                CvInvoke.Rectangle(fft_bar_graph, bar, color, -1, LineType.EightConnected, 0);
 
 
 
@@ -813,7 +813,7 @@ namespace GUI
                     points[ii].Y = (int)(y_offset - intensities[j, ii]*zoom);
                 }
 
-                CvInvoke.Polylines(fft_log, points, false, mina, 1, LineType.EightConnected, 0);
+                CvInvoke.Polylines(fft_log, points, false, color, 1, LineType.EightConnected, 0);
 
 
             }
@@ -933,19 +933,19 @@ namespace GUI
                 //END OF CHANNELABELS
                 
 
-                Rectangle rina = new Rectangle();
-                rina.Width = barwidth;
-                rina.Height = barheight;
-                rina.RadiusX = 10;
-                rina.RadiusY = 10;
-                imptodisp.Children.Add(rina);
-                Canvas.SetLeft(rina, baroffset);
-                Canvas.SetTop(rina, canheight - offset_y - barheight);
+                Rectangle bar = new Rectangle();
+                bar.Width = barwidth;
+                bar.Height = barheight;
+                bar.RadiusX = 10;
+                bar.RadiusY = 10;
+                imptodisp.Children.Add(bar);
+                Canvas.SetLeft(bar, baroffset);
+                Canvas.SetTop(bar, canheight - offset_y - barheight);
 
                 // Colour bands: up to 150 kOhm green, up to 400 yellow, above that red.
-                if (ztotf <= 150) rina.Fill = green;
-                else if (ztotf <= 400) rina.Fill = yellow;
-                else rina.Fill = red;
+                if (ztotf <= 150) bar.Fill = green;
+                else if (ztotf <= 400) bar.Fill = yellow;
+                else bar.Fill = red;
 
 
             }
