@@ -53,7 +53,6 @@ namespace GUI
         private int intlen = 20;
         private string ofn = "proba.csv";
         private string cfn = "config.txt";
-        private Stopwatch sw = new Stopwatch();
         private Brush red=(Brush)(new BrushConverter().ConvertFrom("#FFDD4400"));
         private Brush yellow=(Brush)(new BrushConverter().ConvertFrom("#FFFFCC00"));
         private Brush green=(Brush)(new BrushConverter().ConvertFrom("#FF44AA00"));
@@ -327,7 +326,7 @@ namespace GUI
 
                 for (int i = 0; i < n_bat; i++) sumv = sumv + measurement_data[18, i];
 
-                float voltage = (float)sumv / (1000 * (float)n_bat);
+                float voltage = (float)sumv / (1000 * n_bat);
 
                 BatteryLabel.Content = string.Format("{0:0.000}", voltage) + " V";
 
@@ -520,7 +519,7 @@ namespace GUI
                 dlg.InitialDirectory = Directory.GetCurrentDirectory();
                 if (dlg.ShowDialog() == true)
                 {
-                    ofn = (string)dlg.FileName;
+                    ofn = dlg.FileName;
                     epr.Record(ofn);
                     Record_Save_Button.Content = "Save";
                     Record_Save_Button.Background = new SolidColorBrush(Color.FromArgb(255, 255, 80, 0));
@@ -644,9 +643,8 @@ namespace GUI
                 int y_offset = (int)((2 * i + 1) * (strip_height + 0.5));
                 CvInvoke.Line(dp, new System.Drawing.Point(x_offset,y_offset), new System.Drawing.Point(x_offset+width,y_offset), gray, 1, LineType.EightConnected, 0);
 
-                Point loc = new Point(0, y_offset-15);
-                Canvas.SetLeft(chlabels[i], loc.X);
-                Canvas.SetTop(chlabels[i], loc.Y);
+                Canvas.SetLeft(chlabels[i], 0);
+                Canvas.SetTop(chlabels[i], y_offset-15);
                 chlabels[i].Visibility=Visibility.Visible;
                 // Channel colours run from blue towards green as i grows, spread evenly over N_CH.
                 MCvScalar color = new Bgr(255 - i * (256 / N_CH), 128 + i * (128 / N_CH), 0).MCvScalar;
@@ -709,7 +707,7 @@ namespace GUI
                 // part is zero because the input is real.
                 Matrix<double> imat = new Matrix<double>(w, 1, 2);
                 for (int j = 0; j < w; j++) {
-                    imat.Data[j, 0] = (double)data[i, j];
+                    imat.Data[j, 0] = data[i, j];
                     imat.Data[j, 1] = 0;
                 }
 
@@ -722,7 +720,6 @@ namespace GUI
 
             }
 
-            double frange;
             int n_bins;
             for (int i = 0; i < 5; i++)
             {
@@ -778,9 +775,6 @@ namespace GUI
             // Five columns, each with free_space on both sides.
             int colwidth = (leftwidth - 10 * free_space) / 5;
 
-            int lastind = intlen - 1;
-
-
             Mat fft_bar_graph = new Mat(leftheight, leftwidth, DepthType.Cv8U, 3);
             fft_bar_graph.SetTo(new Bgr(255, 255, 255).MCvScalar);
             Mat fft_log = new Mat(rightheight, rightwidth, DepthType.Cv8U, 3);
@@ -803,7 +797,6 @@ namespace GUI
                 int y_offset = (j + 1) * stepheight - 10;
                 CvInvoke.Line(fft_log, new System.Drawing.Point(0, y_offset), new System.Drawing.Point(rightwidth, y_offset), new Bgr(192, 192, 192).MCvScalar, 1, LineType.EightConnected, 0);
 
-                int draw_len = intlen * epr.fs / 1000;
                 System.Drawing.Point[] points = new System.Drawing.Point[intlen];
 
                 for (int ii = 0; ii < intlen; ii++)
@@ -891,7 +884,7 @@ namespace GUI
 
                 int baroffset = ((realind * 2 + 1) * width - barwidth) / 2;
                 // Bar height is linear up to cap=400 kOhm and full height above it.
-                int barheight = (int)((canheight - 2 * offset_y) * Math.Min((float)ztotf / cap, 1));
+                int barheight = (int)((canheight - 2 * offset_y) * Math.Min(ztotf / cap, 1));
 
                 //CHANNELABELS
                 string prefix = "";
