@@ -401,7 +401,7 @@ namespace GUI
             if (headset_type == "arc") N_CH = 6;
             if (headset_type == "armband") N_CH = 8;
             if (headset_type == "strip") N_CH = 4;
-            File.WriteAllText("config.txt", N_CH.ToString());
+            File.WriteAllText(cfn, N_CH.ToString());
             epr.Set_channel_number(N_CH);
 
             
@@ -937,7 +937,7 @@ namespace GUI
 
                 // Colour bands: up to 150 kOhm green, up to 400 yellow, above that red.
                 if (ztotf <= 150) bar.Fill = green;
-                else if (ztotf <= 400) bar.Fill = yellow;
+                else if (ztotf <= cap) bar.Fill = yellow;
                 else bar.Fill = red;
 
 
