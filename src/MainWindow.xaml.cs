@@ -886,7 +886,6 @@ namespace GUI
                 // Bar height is linear up to cap=400 kOhm and full height above it.
                 int barheight = (int)((canheight - 2 * offset_y) * Math.Min(ztotf / cap, 1));
 
-                //CHANNELABELS
                 string prefix = "";
                 switch (j)
                 {
@@ -923,7 +922,6 @@ namespace GUI
                 }
                 int intrep = (int)Math.Round(ztotf);
                 implabels[j].Content = prefix + ":\n" + intrep + " kOhm";
-                //END OF CHANNELABELS
                 
 
                 Rectangle bar = new Rectangle();
